@@ -140,7 +140,7 @@ namespace MigrateLinksofWIs
     {
         static void Main(string[] args)
         {
-
+            Logging.DeleteOldFiles();
 
             MigrateLinks();
 
