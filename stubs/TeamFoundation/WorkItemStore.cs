@@ -113,9 +113,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 case JsonValueKind.Number:
                     long number;
                     return element.TryGetInt64(out number) ? (object)number : element.GetDouble();
-                case JsonValueKind.True:
-                case JsonValueKind.False:
-                    return element.GetBoolean();
             }
             return null;
         }
