@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 
 namespace MigrateLinksofWIs
 {
@@ -192,7 +193,7 @@ namespace MigrateLinksofWIs
 
                 WorkItemStore workitemstore = getWorkItemStore(lstshareqryinfo[0].Serverurl);
 
-                foreach (QueryDefinition q in qf)
+                foreach (QueryDefinition q in qf.OfType<QueryDefinition>())
                 {
                     Console.WriteLine("Executing query at " + qf.Path + "::Query Name:" + q.Name);
                     Logging.Log("Executing query at " + qf.Path + "::Query Name:" + q.Name);

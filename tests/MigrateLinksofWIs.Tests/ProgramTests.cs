@@ -18,7 +18,7 @@ namespace MigrateLinksofWIs.Tests
             { "Projects": [ { "Name": "Fabrikam", "Items": [
                 { "Name": "Shared Queries", "Items": [ { "Name": "Migration", "Items": [
                   { "Name": "All", "QueryText": "SELECT [System.Id] FROM WorkItems WHERE [System.TeamProject] = @project" } ] } ] },
-                { "Name": "Bugs", "Items": [
+                { "Name": "Bugs", "Items": [ { "Name": "Triage", "Items": [] },
                   { "Name": "Open bugs", "QueryText": "SELECT [System.Id] FROM WorkItems WHERE [System.WorkItemType] = 'Bug'" } ] } ] } ],
               "LinkTypes": [ { "ForwardName": "Child", "ReverseName": "Parent" }, { "ForwardName": "Related", "ReverseName": "Related" } ],
               "WorkItems": [
