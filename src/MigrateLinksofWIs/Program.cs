@@ -12,10 +12,9 @@ namespace MigrateLinksofWIs
     {
         static StreamWriter fLogger;
         static string newfPath = string.Empty;
-        static string _runtime = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss").ToString();
+        static string _runtime = DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss");
         static Logging()
         {
-            string strExcepmessage;
             try
             {
                 var localpath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -28,8 +27,7 @@ namespace MigrateLinksofWIs
                     }
                     catch (Exception ex)
                     {
-                        strExcepmessage = ex.Message;
-                        Mailer.SendMail(strExcepmessage);
+                        Mailer.SendMail(ex.Message);
                     }
                 }
                 if (!File.Exists(newfPath))
@@ -39,8 +37,7 @@ namespace MigrateLinksofWIs
             }
             catch (Exception ex)
             {
-                strExcepmessage = ex.Message.ToString();
-                Mailer.SendMail(strExcepmessage);
+                Mailer.SendMail(ex.Message);
             }
         }
         /// <summary>
@@ -76,8 +73,6 @@ namespace MigrateLinksofWIs
                 int NumberOfDays = 30;
 
                 string[] filenames = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(newfPath));
-                DateTime dtTemp = DateTime.Now.AddDays(-1 * NumberOfDays);
-
                 DateTime dtFromFile;
                 TimeSpan timeSpan;
                 for (int i = 0; i < filenames.Length; i++)
@@ -99,12 +94,8 @@ namespace MigrateLinksofWIs
 
         private static DateTime GetDateFromFileName(string FileName)
         {
-            DateTime dtFromFile;
-            string[] stTemp;
-            string stRuntimeFromFile = FileName;
-            stTemp = stRuntimeFromFile.Split('_');
-            dtFromFile = new DateTime(Convert.ToInt32(stTemp[1]), Convert.ToInt32(stTemp[2]), Convert.ToInt32(stTemp[3]));
-            return dtFromFile;
+            string[] stTemp = FileName.Split('_');
+            return new DateTime(Convert.ToInt32(stTemp[1]), Convert.ToInt32(stTemp[2]), Convert.ToInt32(stTemp[3]));
         }
     }
 
