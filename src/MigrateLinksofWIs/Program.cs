@@ -391,18 +391,15 @@ namespace MigrateLinksofWIs
 
         private static void MigrateLinks(WorkItem sourceWI, WorkItem destWI, WorkItemStore destworkitemStore)
         {
-            WorkItemLinkCollection linkCollection = null;
             WorkItem wiLink = null;
             int count;
             WorkItemLinkTypeEnd originallinkEnd;
             try
             {
-                linkCollection = sourceWI.WorkItemLinks;
-
                 count = 0;
                 if (destWI != null)
                 {
-                    foreach (WorkItemLink wil in linkCollection)
+                    foreach (WorkItemLink wil in sourceWI.WorkItemLinks)
                     {
                         count++;
                         try
@@ -472,9 +469,7 @@ namespace MigrateLinksofWIs
         {
             Boolean isExists = false;
 
-            WorkItemLinkCollection destWILinkcol = null;
-            destWILinkcol = destWI.WorkItemLinks;
-            foreach (WorkItemLink wil in destWILinkcol)
+            foreach (WorkItemLink wil in destWI.WorkItemLinks)
             {
                 if (wil.TargetId == WIid)
                 {
