@@ -163,7 +163,7 @@ namespace MigrateLinksofWIs
         private static void ProcessQueryFolder(List<SharedQueryInfo> lstshareqryinfo)
         {
             WorkItemCollection sourceWICollection = null;
-            WorkItem wiLink = null;
+            WorkItem destWI = null;
             try
             {
                 Console.WriteLine("Preparing source TFS connection");
@@ -200,18 +200,18 @@ namespace MigrateLinksofWIs
                         {
                             Console.WriteLine("Work Item :" + SourceWI.Id);
                             Logging.Log("Source Work Item :" + SourceWI.Id);
-                            wiLink = GetDestinationWorkItem(SourceWI.Id, destworkitemStore);
-                            MigrateReleaseTrain(SourceWI, wiLink);
+                            destWI = GetDestinationWorkItem(SourceWI.Id, destworkitemStore);
+                            MigrateReleaseTrain(SourceWI, destWI);
 
                             if (Convert.ToBoolean(ConfigurationManager.AppSettings["MigrateNumInstance"].ToString()))
                             {
-                                MigrateNumInstance(SourceWI, wiLink);
+                                MigrateNumInstance(SourceWI, destWI);
                             }
 
                             if (Convert.ToBoolean(ConfigurationManager.AppSettings["MigrateLinks"].ToString()))
                             {
-                                MigrateOtherLinks(SourceWI, wiLink, destworkitemStore);
-                                MigrateLinks(SourceWI, wiLink, destworkitemStore);
+                                MigrateOtherLinks(SourceWI, destWI, destworkitemStore);
+                                MigrateLinks(SourceWI, destWI, destworkitemStore);
                             }
 
                         }
