@@ -62,7 +62,6 @@ namespace MigrateLinksofWIs
             fLogger.WriteLine(message);
             fLogger.Flush();
         }
-        [STAThread]
         ///<summary>
         ///Delete files older than 30 days.
         ///</summary>
